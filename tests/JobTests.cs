@@ -71,11 +71,11 @@ namespace ClipPort.Tests {
     readonly Site site;
     public JobTests(Site site) { this.site = site; }
 
-    static Engine Engine(CancellationTokenSource c = null) { return new Engine((c ?? new CancellationTokenSource()).Token, (text, value) => { }); }
+    static Engine NewEngine() { return new Engine(CancellationToken.None, (text, value) => { }); }
 
     [Fact]
     public void UnpackInstallsTheNotices() {
-      ClipPort.Engine.Unpack();
+      Engine.Unpack();
       using (var zip = new ZipArchive(typeof(Engine).Assembly.GetManifestResourceStream("tools.zip")))
       using (var bundled = new StreamReader(zip.GetEntry("Notices.txt").Open()))
         Assert.Equal(bundled.ReadToEnd(), File.ReadAllText(Path.Combine(site.Root, "tools-v1", "Notices.txt")));
@@ -84,21 +84,21 @@ namespace ClipPort.Tests {
     [Fact]
     public void SavesTheOriginalUnderItsTitle() {
       string folder = site.Folder();
-      var engine = Engine();
+      var engine = NewEngine();
       Assert.Equal(Path.Combine(folder, "My clip.mp4"), engine.Save(site.Address + "My%20clip.mp4", folder, 0));
       Assert.Equal("320 × 240", engine.Dimensions);
     }
 
     [Fact]
     public void RefusesAnOriginalLargerThanTheLimit() {
-      var e = Assert.Throws<InvalidOperationException>(() => Engine().Save(site.Address + "My%20clip.mp4", site.Folder(), 120));
+      var e = Assert.Throws<InvalidOperationException>(() => NewEngine().Save(site.Address + "My%20clip.mp4", site.Folder(), 120));
       Assert.Equal("Only a larger source is available. Choose Best to keep it or MP4 to resize.", e.Message);
     }
 
     [Fact]
     public void ResizesAnMp4ToTheLimit() {
       string folder = site.Folder();
-      var engine = Engine();
+      var engine = NewEngine();
       Assert.Equal(Path.Combine(folder, "My clip.mp4"), engine.Save(site.Address + "My%20clip.mp4", folder, 120, true));
       Assert.Equal("160 × 120", engine.Dimensions);
     }
@@ -114,7 +114,7 @@ namespace ClipPort.Tests {
 
     [Fact]
     public void AFailingSiteGivesAFriendlyMessage() {
-      var e = Assert.Throws<InvalidOperationException>(() => Engine().Save(site.Address + "denied.mp4", site.Folder(), 0));
+      var e = Assert.Throws<InvalidOperationException>(() => NewEngine().Save(site.Address + "denied.mp4", site.Folder(), 0));
       Assert.Equal("The site declined this request. Try again later.", e.Message);
     }
   }

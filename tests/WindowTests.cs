@@ -9,14 +9,14 @@ namespace ClipPort.Tests {
     public void EveryNameProgramLooksUpHasItsType() {
       XDocument ui;
       using (var s = typeof(Engine).Assembly.GetManifestResourceStream("ui.xaml")) ui = XDocument.Load(s);
-      var named = ui.Descendants().Where(e => e.Attribute("Name") != null).ToDictionary(e => e.Attribute("Name").Value, e => e.Name.LocalName);
+      var named = ui.Descendants().Where(e => e.Attribute("Name") != null).ToDictionary(e => e.Attribute("Name").Value);
       var expected = new Dictionary<string, string> {
         { "InputBox", "Border" }, { "Url", "TextBox" }, { "Hint", "TextBlock" }, { "Clear", "Button" }, { "Go", "Button" }, { "Arrow", "Path" },
         { "ButtonText", "TextBlock" }, { "Progress", "ProgressBar" }, { "Status", "TextBlock" }, { "Open", "Button" }, { "Format", "Border" },
         { "MP4", "RadioButton" }, { "Quality", "Border" }, { "Destination", "TextBlock" }, { "Change", "Button" }, { "Folder", "Button" }
       };
-      foreach (var pair in expected) Assert.Equal(pair.Value, named[pair.Key]);
-      var grid = Assert.Single(ui.Descendants().Single(e => (string)e.Attribute("Name") == "Quality").Elements());
+      foreach (var pair in expected) Assert.Equal(pair.Value, named[pair.Key].Name.LocalName);
+      var grid = Assert.Single(named["Quality"].Elements());
       Assert.Equal("UniformGrid", grid.Name.LocalName);
       var buttons = grid.Elements().Where(e => e.Name.LocalName == "RadioButton").ToList();
       int limit;
