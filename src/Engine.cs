@@ -225,7 +225,7 @@ namespace ClipPort {
         // folder.
         if (code != 0 || String.IsNullOrWhiteSpace(result) || !File.Exists(result) || !String.Equals(Path.GetDirectoryName(Path.GetFullPath(result)), work, StringComparison.OrdinalIgnoreCase)) throw new InvalidOperationException(Friendly(lastError));
         return mp4 ? ConvertVideo(result, folder, title, limit) : SaveOriginal(result, folder, title, limit);
-      } finally { try { if (Directory.Exists(work) && Path.GetDirectoryName(work) == folder.TrimEnd('\\') && Path.GetFileName(work).StartsWith(".clipport-") && (File.GetAttributes(work) & FileAttributes.ReparsePoint) == 0) Directory.Delete(work, true); } catch { } }
+      } finally { try { if (Directory.Exists(work) && Path.GetDirectoryName(work).TrimEnd('\\') == folder.TrimEnd('\\') && Path.GetFileName(work).StartsWith(".clipport-") && (File.GetAttributes(work) & FileAttributes.ReparsePoint) == 0) Directory.Delete(work, true); } catch { } }
     }
     string SaveOriginal(string input, string dir, string title, int limit) {
       /* Leave the source untouched and verify the chosen limit. */
