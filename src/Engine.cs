@@ -185,7 +185,7 @@ namespace ClipPort {
         string title = "Video", result = null, lastError = "";
         // Format sort keys: with limit 720 this starts "res:720,proto:https"; the MP4 variant
         // ranks H.264, AAC and mp4/m4a next, the other ranks frame rate first.
-        string b = (limit > 0 ? "res:" + limit : "res") + ",proto:https," + (mp4 ? "vcodec:h264,acodec:aac,ext:mp4:m4a" : "fps,ext:mp4:m4a,vcodec:h264,acodec:aac");
+        string sort = (limit > 0 ? "res:" + limit : "res") + ",proto:https," + (mp4 ? "vcodec:h264,acodec:aac,ext:mp4:m4a" : "fps,ext:mp4:m4a,vcodec:h264,acodec:aac");
         bool split = false;
         double high = 0;
         // The --print options emit prefixed lines (S| second format id, T| title, F| final path,
@@ -195,7 +195,7 @@ namespace ClipPort {
           "--progress", "--progress-delta", "0.4", "--progress-template", "download:P|%(progress._percent_str)s|%(progress.info_dict.vcodec)s",
           "--print", "before_dl:S|%(requested_formats.1.format_id)s", "--print", "before_dl:T|%(title)j", "--print", "after_move:F|%(filepath)j",
           "--match-filter", "!is_live & !is_upcoming", "--socket-timeout", "22", "--retries", "2", "--extractor-retries", "2",
-          "--format-sort-force", "-S", b, "-f", "bv*+ba/b/bv", "--concurrent-fragments", "4",
+          "--format-sort-force", "-S", sort, "-f", "bv*+ba/b/bv", "--concurrent-fragments", "4",
           "--abort-on-unavailable-fragments", "-o", "media.%(ext)s", "--", source };
         report("Reading the video link…", -1);
         // Stderr keeps its first line until an ERROR: line appears; after that the latest ERROR:
@@ -210,12 +210,12 @@ namespace ClipPort {
             string[] field = line.Split('|');
             double value;
             if (!double.TryParse(field[1].Trim().TrimEnd('%'), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out value)) value = -1;
-            bool video = field.Length > 2 && field[2].Trim() == "none";
+            bool audio = field.Length > 2 && field[2].Trim() == "none";
             if (value < 0) report("Downloading…", high > 0 ? high : -1);
             else {
               // When split, a stream reporting vcodec none fills 95–99 and the other 0–95, so 50%
               // gives 97 or 47.5; a single stream maps 50% to 49.5.
-              double phase = split ? (video ? 95 + value * 0.04 : value * 0.95) : value * 0.99;
+              double phase = split ? (audio ? 95 + value * 0.04 : value * 0.95) : value * 0.99;
               high = Math.Max(high, Math.Min(99, phase));
               report("Downloading   " + Math.Floor(high) + "%", high);
             }
