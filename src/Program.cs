@@ -78,12 +78,11 @@ namespace ClipPort {
   /// </summary>
   void Refresh() {
    bool working = cancel != null;
-   // hasLink is true when the box is blank or whitespace; in that case the button reads Paste &
-   // Download and Clear is hidden.
-   bool hasLink = string.IsNullOrWhiteSpace(url.Text);
+   // When the box is blank or whitespace, the button reads Paste & Download and Clear is hidden.
+   bool blank = string.IsNullOrWhiteSpace(url.Text);
    Item<TextBlock>("Hint").Visibility = url.Text.Length == 0 ? Visibility.Visible : Visibility.Collapsed;
-   Item<Button>("Clear").Visibility = working || hasLink ? Visibility.Collapsed : Visibility.Visible;
-   Item<TextBlock>("ButtonText").Text = working ? "Cancel download" : hasLink ? "Paste & Download" : "Download video";
+   Item<Button>("Clear").Visibility = working || blank ? Visibility.Collapsed : Visibility.Visible;
+   Item<TextBlock>("ButtonText").Text = working ? "Cancel download" : blank ? "Paste & Download" : "Download video";
    Item<System.Windows.Shapes.Path>("Arrow").Visibility = working ? Visibility.Collapsed : Visibility.Visible;
    Item<Border>("Format").IsEnabled = Item<Border>("Quality").IsEnabled = Item<Button>("Change").IsEnabled = !working;
    Item<Border>("Format").Opacity = Item<Border>("Quality").Opacity = working ? .66 : 1;
@@ -181,8 +180,7 @@ namespace ClipPort {
     // An empty box takes the clipboard text. Any exception from reading it or from Engine.Link is
     // reported as a missing link, and the method returns before any state changes.
     if (string.IsNullOrWhiteSpace(url.Text)) {
-     string pasted = Clipboard.GetText().Trim();
-     link = Engine.Link(pasted);
+     link = Engine.Link(Clipboard.GetText().Trim());
      url.Text = link;
     }
     else link = Engine.Link(url.Text);
